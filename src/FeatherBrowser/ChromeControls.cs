@@ -425,7 +425,6 @@ namespace FeatherBrowser
     public abstract class PillButton : Control
     {
         protected ThemePalette Theme = ThemePalette.Create(true, false);
-        private string _label = "";
         private bool _hover;
 
         protected PillButton()
@@ -440,8 +439,8 @@ namespace FeatherBrowser
 
         protected void UpdateLabel(string label)
         {
-            _label = label ?? "";
-            Width = IconWidth + TextRenderer.MeasureText(_label, Font).Width + 14;
+            Text = label ?? "";
+            Width = IconWidth + TextRenderer.MeasureText(Text, Font).Width + 14;
             Invalidate();
         }
 
@@ -469,7 +468,7 @@ namespace FeatherBrowser
                 g.DrawPath(border, path);
             }
             PaintIcon(g);
-            TextRenderer.DrawText(g, _label, Font, new Rectangle(IconWidth + 6, 0, Width - IconWidth - 8, Height), LabelColor,
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(IconWidth + 6, 0, Width - IconWidth - 8, Height), LabelColor,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix);
         }
 

@@ -13,7 +13,7 @@ namespace FeatherBrowser.Tests
                 {
                     Assert.Single(Ui.Views(form));
                     Assert.Single(Ui.Find<TabStrip>(form));
-                    Assert.Equal("Setup — Shrike", Ui.ActiveView(form).CoreWebView2.DocumentTitle);
+                    Assert.Equal("Setup — Shrike", Ui.Title(form));
                 }
 
                 var storage = new BrowserStorage(data.Path);
@@ -22,7 +22,7 @@ namespace FeatherBrowser.Tests
                 using (var form = Ui.Start(data.Path))
                 {
                     Assert.Single(Ui.Views(form));
-                    Assert.Equal("New Tab", Ui.ActiveView(form).CoreWebView2.DocumentTitle);
+                    Assert.Equal("New Tab", Ui.Title(form));
                 }
             }
         }
