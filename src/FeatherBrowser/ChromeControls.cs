@@ -253,20 +253,49 @@ namespace FeatherBrowser
         }
     }
 
-    public sealed class VectorIconButton : Control
+    public abstract class ThemedButton : Control
     {
-        private ThemePalette _theme = ThemePalette.Create(true, false);
+        protected ThemePalette Theme = ThemePalette.Create(true, false);
+        protected bool Hover;
+
+        protected ThemedButton()
+        {
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+            Cursor = Cursors.Hand;
+        }
+
+        public void SetTheme(ThemePalette theme)
+        {
+            Theme = theme;
+            BackColor = theme.ToolbarBg;
+            Invalidate();
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            base.OnMouseEnter(e);
+            Hover = true;
+            Invalidate();
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            base.OnMouseLeave(e);
+            Hover = false;
+            Invalidate();
+        }
+    }
+
+    public sealed class VectorIconButton : ThemedButton
+    {
         private VectorIconKind _iconKind;
         private int _badgeCount;
-        private bool _hover;
 
         public VectorIconButton(VectorIconKind kind)
         {
-            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
             _iconKind = kind;
             EnabledVisual = true;
             Size = new Size(30, 30);
-            Cursor = Cursors.Hand;
         }
 
         public bool EnabledVisual { get; set; }
@@ -283,51 +312,30 @@ namespace FeatherBrowser
             set { _badgeCount = value; Invalidate(); }
         }
 
-        public void SetTheme(ThemePalette theme)
-        {
-            _theme = theme;
-            BackColor = theme.ToolbarBg;
-            Invalidate();
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics;
-            g.Clear(_theme.ToolbarBg);
+            g.Clear(Theme.ToolbarBg);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            if (_hover && EnabledVisual)
+            if (Hover && EnabledVisual)
             {
                 using (var path = VectorIcons.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 6))
-                using (var fill = new SolidBrush(_theme.HoverFill))
+                using (var fill = new SolidBrush(Theme.HoverFill))
                     g.FillPath(fill, path);
             }
-            var color = EnabledVisual ? _theme.Text : Color.FromArgb(110, _theme.MutedText);
+            var color = EnabledVisual ? Theme.Text : Color.FromArgb(110, Theme.MutedText);
             VectorIcons.Draw(g, _iconKind, new RectangleF(Width / 2f - 9, Height / 2f - 9, 18, 18), color);
 
             if (_badgeCount > 0)
             {
                 var text = _badgeCount > 9 ? "9+" : _badgeCount.ToString();
                 var badge = new Rectangle(Width - 15, 1, 14, 14);
-                using (var fill = new SolidBrush(_theme.Accent))
+                using (var fill = new SolidBrush(Theme.Accent))
                     g.FillEllipse(fill, badge);
                 using (var font = new Font("Segoe UI", 6.75f, FontStyle.Bold))
-                    TextRenderer.DrawText(g, text, font, badge, _theme.IsDark ? Color.FromArgb(20, 22, 26) : Color.White,
+                    TextRenderer.DrawText(g, text, font, badge, Theme.IsDark ? Color.FromArgb(20, 22, 26) : Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
-        }
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            Invalidate();
         }
     }
 
@@ -422,17 +430,12 @@ namespace FeatherBrowser
         }
     }
 
-    public abstract class PillButton : Control
+    public abstract class PillButton : ThemedButton
     {
-        protected ThemePalette Theme = ThemePalette.Create(true, false);
-        private bool _hover;
-
         protected PillButton()
         {
-            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
             Font = new Font("Segoe UI", 8.25f);
             Height = 26;
-            Cursor = Cursors.Hand;
         }
 
         protected abstract int IconWidth { get; }
@@ -444,12 +447,6 @@ namespace FeatherBrowser
             Invalidate();
         }
 
-        public void SetTheme(ThemePalette theme)
-        {
-            Theme = theme;
-            BackColor = theme.ToolbarBg;
-            Invalidate();
-        }
 
         protected abstract void PaintIcon(Graphics g);
 
@@ -461,7 +458,7 @@ namespace FeatherBrowser
             g.Clear(Theme.ToolbarBg);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var path = VectorIcons.RoundedRect(new RectangleF(0.5f, 0.5f, Width - 2, Height - 2), (Height - 2) / 2f))
-            using (var fill = new SolidBrush(_hover ? Theme.HoverFill : Theme.OmniboxBg))
+            using (var fill = new SolidBrush(Hover ? Theme.HoverFill : Theme.OmniboxBg))
             using (var border = new Pen(Theme.Border))
             {
                 g.FillPath(fill, path);
@@ -470,20 +467,6 @@ namespace FeatherBrowser
             PaintIcon(g);
             TextRenderer.DrawText(g, Text, Font, new Rectangle(IconWidth + 6, 0, Width - IconWidth - 8, Height), LabelColor,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.NoPrefix);
-        }
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            Invalidate();
         }
     }
 

@@ -392,7 +392,6 @@ namespace Microsoft.Web.WebView2.Core
         private static readonly Regex SrcPattern = new Regex(@"\ssrc\s*=\s*[""']?([^""'\s>]+)", RegexOptions.IgnoreCase);
 
         private readonly WinForms.WebView2 _owner;
-        private readonly CoreWebView2Environment _environment;
         private readonly List<HistoryEntry> _history = new List<HistoryEntry>();
         private readonly List<string> _filters = new List<string>();
         private readonly List<KeyValuePair<string, string>> _scripts = new List<KeyValuePair<string, string>>();
@@ -404,7 +403,6 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(WinForms.WebView2 owner, CoreWebView2Environment environment, CoreWebView2ControllerOptions options)
         {
             _owner = owner;
-            _environment = environment;
             Profile = environment.ProfileFor(options);
             Settings = new CoreWebView2Settings();
             Find = new CoreWebView2Find(this);
