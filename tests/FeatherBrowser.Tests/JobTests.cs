@@ -212,7 +212,7 @@ namespace FeatherBrowser.Tests
             Ui.ChooseFromMenu("Block Ads");
             Assert.Equal("Off", shield.Text);
             Assert.False(Saved.Settings.AdBlockEnabled);
-            Ui.Click(Ui.Button(form, VectorIconKind.Reload));
+            Ui.Load(form, _site.Url + "two", "Page Two");
             Ui.Pump(() => _site.Requests.Contains("/pixel.gif"));
         }
 

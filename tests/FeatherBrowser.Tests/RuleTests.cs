@@ -278,7 +278,7 @@ namespace FeatherBrowser.Tests
             Assert.Equal(new object[] { "bing", "balanced", 180, false, false, true },
                 new object[] { cfg.SearchEngine, cfg.PowerProfile, cfg.AutoSuspendSeconds, cfg.DarkTheme, cfg.AdBlockEnabled, cfg.ShowBookmarksBar });
 
-            Ui.Load(form, _site.Url + "one", "Page One");
+            Ui.Load(form, _site.Url + "two", "Page Two");
             Ui.PageSays(form, "{\"action\":\"add_bookmark\",\"url\":\"evil.test\"}");
             Ui.PageSays(form, "{\"action\":\"set_opt\",\"key\":\"theme\",\"value\":\"dark\"}");
             Assert.Single(new BrowserStorage(_data.Path).GetBookmarks());
