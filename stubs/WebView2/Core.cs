@@ -51,19 +51,17 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly CoreWebView2EnvironmentOptions _options;
 
-        internal CoreWebView2Environment(string userDataFolder, CoreWebView2EnvironmentOptions options)
+        internal CoreWebView2Environment(CoreWebView2EnvironmentOptions options)
         {
-            UserDataFolder = userDataFolder;
             _options = options ?? new CoreWebView2EnvironmentOptions();
             NormalProfile = new CoreWebView2Profile(_options.AreBrowserExtensionsEnabled);
         }
 
-        public string UserDataFolder { get; }
         internal CoreWebView2Profile NormalProfile { get; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder, options));
+            return Task.FromResult(new CoreWebView2Environment(options));
         }
 
         internal CoreWebView2Profile ProfileFor(CoreWebView2ControllerOptions options)
