@@ -172,6 +172,7 @@ namespace FeatherBrowser
 
         public void RefreshList()
         {
+            var selected = _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Tag : null;
             _list.Items.Clear();
             if (_entries.Count == 0)
             {
@@ -194,7 +195,7 @@ namespace FeatherBrowser
                 item.SubItems.Add(progress);
                 item.SubItems.Add(e.State.ToString());
                 item.Tag = e;
-                _list.Items.Add(item);
+                _list.Items.Add(item).Selected = e == selected;
             }
         }
     }

@@ -295,10 +295,11 @@ namespace FeatherBrowser.Tests
             Func<DownloadEntry> entry = () => (DownloadEntry)list.Items[0].Tag;
             Ui.Pump(() => entry().BytesReceived > 0 && list.Items[0].SubItems[2].Text == "InProgress");
 
-            list.Items[0].Selected = true;
+            var row = list.Items[0];
+            row.Selected = true;
+            Ui.Pump(() => list.Items[0] != row);
             Ui.ButtonOf(dialog, "Pause / Resume").PerformClick();
             Ui.Pump(() => list.Items[0].SubItems[2].Text == "Interrupted" && badge.BadgeCount == 0);
-            list.Items[0].Selected = true;
             Ui.ButtonOf(dialog, "Pause / Resume").PerformClick();
             Ui.Pump(() => list.Items[0].SubItems[2].Text == "InProgress");
             Ui.Pump(() => entry().State == CoreWebView2DownloadState.Completed);
@@ -308,7 +309,9 @@ namespace FeatherBrowser.Tests
             Ui.Submit(form, _site.Url + "file.zip");
             Ui.Pump(() => list.Items.Count == 2 && badge.BadgeCount == 1);
             var second = entry();
-            list.Items[0].Selected = true;
+            row = list.Items[0];
+            row.Selected = true;
+            Ui.Pump(() => list.Items[0] != row);
             Ui.ButtonOf(dialog, "Cancel").PerformClick();
             Ui.Pump(() => second.State == CoreWebView2DownloadState.Interrupted && badge.BadgeCount == 0);
             Ui.Pump(() => !File.Exists(second.FullPath));
