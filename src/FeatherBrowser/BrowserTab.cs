@@ -90,6 +90,10 @@ namespace FeatherBrowser {
             core.NavigationStarting += delegate (object s, CoreWebView2NavigationStartingEventArgs e) {
                 IsLoading = true;
                 IsSuspended = false;
+                if (!_loadingInternalPage && e.Uri != null && e.Uri.StartsWith("data:text/html", StringComparison.OrdinalIgnoreCase)) {
+                    _loadingInternalPage = true;
+                    CurrentUrl = "feather://newtab";
+                }
                 if (!string.IsNullOrEmpty(e.Uri) &&
                     (!_loadingInternalPage || !e.Uri.StartsWith("data:text/html", StringComparison.OrdinalIgnoreCase))) {
                     _loadingInternalPage = false;

@@ -63,6 +63,13 @@ namespace FeatherBrowser.Tests
         public void BackForwardReloadStopAndHome()
         {
             var form = Open();
+            Ui.Load(form, _site.Url + "two", "Page Two");
+            Ui.Click(Ui.Button(form, VectorIconKind.Back));
+            Ui.Pump(() => Ui.Title(form) == "New Tab");
+            Assert.Equal("feather://newtab", Ui.Find<PillOmnibox>(form).Single().Controls.OfType<TextBox>().Single().Text);
+            Ui.PageSays(form, "{\"action\":\"add_bookmark\",\"title\":\"Two\",\"url\":\"" + _site.Url + "two\"}");
+            Assert.Equal(_site.Url + "two", Saved.GetBookmarks().Single().Url);
+
             Ui.Load(form, _site.Url + "one", "Page One");
             Ui.Load(form, _site.Url + "two", "Page Two");
             Ui.Click(Ui.Button(form, VectorIconKind.Back));
