@@ -42,7 +42,7 @@ namespace FeatherBrowser
                 BackColor = theme.StripBg
             };
             var extTabBtn = DialogTheme.MakeButton("Chrome Extensions", theme, true);
-            var usTabBtn = DialogTheme.MakeButton("Userscripts & CSS", theme, false);
+            var usTabBtn = DialogTheme.MakeButton("Userscripts && CSS", theme, false);
             tabs.Controls.AddRange(new Control[] { extTabBtn, usTabBtn });
 
             var contentHost = new Panel { Dock = DockStyle.Fill, BackColor = theme.ToolbarBg };

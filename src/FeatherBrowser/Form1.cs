@@ -235,7 +235,7 @@ namespace FeatherBrowser
             var homeBox = new TextBox { Text = cfg.Homepage, Dock = DockStyle.Fill, BackColor = theme.OmniboxBg, ForeColor = theme.Text, BorderStyle = BorderStyle.FixedSingle };
             var darkChk = new CheckBox { Text = "Dark Theme", Checked = cfg.DarkTheme, AutoSize = true };
             var bmChk = new CheckBox { Text = "Show Bookmarks Bar", Checked = cfg.ShowBookmarksBar, AutoSize = true };
-            var adChk = new CheckBox { Text = "Built-in Ad & Tracker Blocker", Checked = cfg.AdBlockEnabled, AutoSize = true };
+            var adChk = new CheckBox { Text = "Built-in Ad && Tracker Blocker", Checked = cfg.AdBlockEnabled, AutoSize = true };
             var trackChk = new CheckBox { Text = "Edge Tracking Prevention", Checked = cfg.TrackingPrevention, AutoSize = true };
             var gpuChk = new CheckBox { Text = "Hardware GPU Acceleration (restart)", Checked = cfg.HardwareAcceleration, AutoSize = true };
             var rulesBox = new TextBox

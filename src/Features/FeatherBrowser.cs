@@ -328,6 +328,7 @@ namespace FeatherBrowser
             _ramPill.SetTheme(_theme);
 
             _findBar.BackColor = _theme.ToolbarBg;
+            _findBar.ForeColor = _theme.Text;
             _findInput.BackColor = _theme.OmniboxBg;
             _findInput.ForeColor = _theme.Text;
             _findCountLbl.ForeColor = _theme.MutedText;
@@ -582,7 +583,7 @@ namespace FeatherBrowser
             int blocked = _adBlocker.TotalBlocked;
             bool isEnabled = _storage.Settings.AdBlockEnabled;
             menu.Items.Add(isEnabled ? "Shrike Shield — Active" : "Shrike Shield — Paused").Enabled = false;
-            menu.Items.Add($"Ads & trackers blocked: {blocked}").Enabled = false;
+            menu.Items.Add($"Ads && trackers blocked: {blocked}").Enabled = false;
             menu.Items.Add(new ToolStripSeparator());
 
             var toggle = new ToolStripMenuItem("Block Ads && Trackers") { Checked = isEnabled };

@@ -45,6 +45,12 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public void NavigateToString(string htmlContent) => CoreWebView2.NavigateToString(htmlContent);
 
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            Focus();
+            base.OnMouseDown(e);
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             var bg = _defaultBackgroundColor;

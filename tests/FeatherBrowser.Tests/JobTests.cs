@@ -264,7 +264,7 @@ namespace FeatherBrowser.Tests
             var counts = new int[3][];
             Ui.WhenShown<ExtensionsDialog>(d =>
             {
-                Ui.ButtonOf(d, "Userscripts & CSS").PerformClick();
+                Ui.ButtonOf(d, "Userscripts && CSS").PerformClick();
                 var boxes = Ui.ButtonOf(d, "Add Script").Parent.Controls.OfType<TextBox>().ToList();
                 boxes[0].Text = "Red";
                 boxes.Last().Text = "body{color:red}";
