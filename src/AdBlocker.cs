@@ -97,7 +97,7 @@ namespace FeatherBrowser
                 foreach (string rawRule in customRules)
                 {
                     string rule = (rawRule ?? "").Trim().ToLowerInvariant();
-                    if (string.IsNullOrEmpty(rule) || rule.StartsWith("#")) continue;
+                    if (string.IsNullOrEmpty(rule.Trim('*')) || rule.StartsWith("#")) continue;
                     if (rule.Contains("/") || rule.Contains("*"))
                     {
                         // Rough substring / wildcard support.

@@ -143,7 +143,7 @@ namespace FeatherBrowser {
                     using (Stream iconStream = await core.GetFaviconAsync(CoreWebView2FaviconImageFormat.Png)) {
                         if (iconStream != null && iconStream.Length > 0L) {
                             Image previous = Favicon;
-                            Favicon = Image.FromStream(iconStream);
+                            using (Image loaded = Image.FromStream(iconStream)) Favicon = new Bitmap(loaded);
                             if (previous != null) previous.Dispose();
                             NotifyState();
                         }
@@ -236,6 +236,7 @@ namespace FeatherBrowser {
                 CurrentUrl = "feather://welcome";
                 if (!_ready) { _pendingUrl = CurrentUrl; return; }
                 Title = "Welcome — Shrike";
+                Favicon?.Dispose();
                 Favicon = null;
                 _loadingInternalPage = true;
                 _webView.NavigateToString(_storage.BuildWelcomeHtml());
@@ -247,6 +248,7 @@ namespace FeatherBrowser {
             if (!_ready) { _pendingUrl = url; return; }
             if (url.Equals("feather://newtab", StringComparison.OrdinalIgnoreCase)) {
                 Title = _incognito ? "Private Tab" : "New Tab";
+                Favicon?.Dispose();
                 Favicon = null;
                 _loadingInternalPage = true;
                 _webView.NavigateToString(_storage.BuildNewTabHtml(_incognito));

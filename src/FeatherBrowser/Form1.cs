@@ -288,9 +288,9 @@ namespace FeatherBrowser
             cancelBtn.Click += (s, e) => Close();
             saveBtn.Click += (s, e) =>
             {
-                cfg.PowerProfile = Convert.ToString(profileCombo.SelectedItem) ?? "eco";
+                cfg.PowerProfile = profileCombo.SelectedItem?.ToString() ?? "eco";
                 cfg.AutoSuspendSeconds = (int)suspendNum.Value;
-                cfg.SearchEngine = Convert.ToString(searchCombo.SelectedItem) ?? "duckduckgo";
+                cfg.SearchEngine = searchCombo.SelectedItem?.ToString() ?? "duckduckgo";
                 cfg.Homepage = string.IsNullOrWhiteSpace(homeBox.Text) ? "feather://newtab" : homeBox.Text.Trim();
                 cfg.DarkTheme = darkChk.Checked;
                 cfg.ShowBookmarksBar = bmChk.Checked;

@@ -251,7 +251,7 @@ namespace FeatherBrowser
         {
             if (m.Msg == WM_NCHITTEST && WindowState == FormWindowState.Normal)
             {
-                var pt = PointToClient(new Point(m.LParam.ToInt32() & 0xFFFF, (m.LParam.ToInt32() >> 16) & 0xFFFF));
+                var pt = PointToClient(new Point((short)(m.LParam.ToInt64() & 0xFFFF), (short)((m.LParam.ToInt64() >> 16) & 0xFFFF)));
                 var cx = pt.X;
                 var cy = pt.Y;
 
@@ -544,7 +544,10 @@ namespace FeatherBrowser
         private void RebuildBookmarksBar()
         {
             _bookmarksBar.Visible = _storage.Settings.ShowBookmarksBar;
+            var oldButtons = new Control[_bookmarksBar.Controls.Count];
+            _bookmarksBar.Controls.CopyTo(oldButtons, 0);
             _bookmarksBar.Controls.Clear();
+            foreach (var old in oldButtons) { var oldFont = old.Font; old.Dispose(); oldFont.Dispose(); }
             if (!_storage.Settings.ShowBookmarksBar) return;
 
             int x = 10;
@@ -735,8 +738,8 @@ namespace FeatherBrowser
             if (_openIncognito != null)
                 menu.Items.Add("New Private Window (Ctrl+Shift+N)", null, (s, e) => _openIncognito());
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Bookmarks (Ctrl+Shift+B)", null, (s, e) => new LibraryDialog("Bookmarks", _storage, false, _theme, u => OpenNewTab(u, true)).ShowDialog(this));
-            menu.Items.Add("History (Ctrl+H)", null, (s, e) => new LibraryDialog("History", _storage, true, _theme, u => OpenNewTab(u, true)).ShowDialog(this));
+            menu.Items.Add("Bookmarks (Ctrl+Shift+B)", null, (s, e) => { using var dlg = new LibraryDialog("Bookmarks", _storage, false, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); });
+            menu.Items.Add("History (Ctrl+H)", null, (s, e) => { using var dlg = new LibraryDialog("History", _storage, true, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); });
             menu.Items.Add("Downloads (Ctrl+J)", null, (s, e) => OpenDownloads());
             menu.Items.Add("Extensions && Userscripts", null, (s, e) => OpenExtensionsDialog());
             menu.Items.Add(new ToolStripSeparator());
@@ -857,9 +860,9 @@ namespace FeatherBrowser
             if (keyData == (Keys.Control | Keys.R) || keyData == Keys.F5) { var t = ActiveTab; t?.ReloadOrStop(); return true; }
             if (keyData == (Keys.Control | Keys.F)) { OpenFindBar(); return true; }
             if (keyData == (Keys.Control | Keys.D)) { ToggleBookmarkCurrent(); return true; }
-            if (keyData == (Keys.Control | Keys.H)) { new LibraryDialog("History", _storage, true, _theme, u => OpenNewTab(u, true)).ShowDialog(this); return true; }
+            if (keyData == (Keys.Control | Keys.H)) { using var dlg = new LibraryDialog("History", _storage, true, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); return true; }
             if (keyData == (Keys.Control | Keys.J)) { OpenDownloads(); return true; }
-            if (keyData == (Keys.Control | Keys.Shift | Keys.B)) { new LibraryDialog("Bookmarks", _storage, false, _theme, u => OpenNewTab(u, true)).ShowDialog(this); return true; }
+            if (keyData == (Keys.Control | Keys.Shift | Keys.B)) { using var dlg = new LibraryDialog("Bookmarks", _storage, false, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); return true; }
             if (keyData == (Keys.Control | Keys.Shift | Keys.N)) { _openIncognito?.Invoke(); return true; }
             if (keyData == Keys.F12 || keyData == (Keys.Control | Keys.Shift | Keys.I)) { var t = ActiveTab; t?.OpenDevTools(); return true; }
             if (keyData == (Keys.Control | Keys.Oemplus)) { var t = ActiveTab; t?.AdjustZoom(0.1); return true; }

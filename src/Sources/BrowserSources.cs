@@ -92,7 +92,7 @@ namespace FeatherBrowser
             if (list == null)
             {
                 list = new List<BookmarkItem>();
-                SaveJson(BookmarksPath, list);
+                if (!File.Exists(BookmarksPath)) SaveJson(BookmarksPath, list);
             }
             return list;
         }
@@ -166,7 +166,7 @@ namespace FeatherBrowser
                     new UserscriptItem { Id = "builtin-cookie-cleaner", Name = "Cookie Banner Hider", Match = "*", IsCss = true, Enabled = true, Code = "#onetrust-banner-sdk,.onetrust-pc-dark-filter,#CybotCookiebotDialog,.cc-window,[id*='cookie-banner'],[class*='cookie-consent']{display:none!important;}" },
                     new UserscriptItem { Id = "builtin-reduced-motion", Name = "Reduced CSS Motion (Lower CPU)", Match = "*", IsCss = true, Enabled = false, Code = "*,*::before,*::after{animation-duration:0.01ms!important;transition-duration:0.01ms!important;}" }
                 };
-                SaveJson(UserscriptsPath, list);
+                if (!File.Exists(UserscriptsPath)) SaveJson(UserscriptsPath, list);
             }
             return list;
         }

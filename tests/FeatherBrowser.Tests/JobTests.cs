@@ -153,8 +153,11 @@ namespace FeatherBrowser.Tests
         [Fact]
         public void BookmarksToggleFromStarAndKeyShowOnTheBarAndTheDialogFiltersAndDeletes()
         {
+            var unreadable = Path.Combine(_data.Path, "bookmarks.json");
+            File.WriteAllText(unreadable, "[ broken");
             var form = Open(s => s.ShowBookmarksBar = true);
             Ui.Load(form, _site.Url + "one", "Page One");
+            Assert.Equal("[ broken", File.ReadAllText(unreadable));
             Ui.Press(form, Keys.Control | Keys.D);
             Assert.True(Saved.IsBookmarked(_site.Url + "one"));
             Assert.Contains(Ui.Find<Button>(form), b => b.Text == "Page One");
@@ -255,9 +258,12 @@ namespace FeatherBrowser.Tests
         [Fact]
         public void UserscriptsAddedToggledAndDeletedReachEveryOpenTab()
         {
+            var unreadable = Path.Combine(_data.Path, "userscripts.json");
+            File.WriteAllText(unreadable, "[ broken");
             var form = Open();
             Ui.Press(form, Keys.Control | Keys.T);
             Ui.Pump(() => Ui.Views(form).Count == 2);
+            Assert.Equal("[ broken", File.ReadAllText(unreadable));
             Func<int[]> scripts = () => Ui.Views(form).Select(v => v.CoreWebView2.DocumentCreatedScripts.Count).ToArray();
             Assert.Equal(new[] { 1, 1 }, scripts());
 
