@@ -108,6 +108,16 @@ namespace FeatherBrowser
         }
     }
 
+    public sealed class DownloadEntry
+    {
+        public string FileName;
+        public string FullPath;
+        public long BytesReceived;
+        public long TotalBytes;
+        public CoreWebView2DownloadState State;
+        public CoreWebView2DownloadOperation Operation;
+    }
+
     public sealed class DownloadsDialog : Form
     {
         private readonly List<DownloadEntry> _entries;

@@ -14,14 +14,4 @@ namespace FeatherBrowser
         public bool IsEnabled;
         public CoreWebView2BrowserExtension Raw;
     }
-
-    public sealed class DownloadEntry
-    {
-        public string FileName;
-        public string FullPath;
-        public long BytesReceived;
-        public long TotalBytes;
-        public CoreWebView2DownloadState State;
-        public CoreWebView2DownloadOperation Operation;
-    }
 }
