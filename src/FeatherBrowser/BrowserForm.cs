@@ -138,11 +138,11 @@ namespace FeatherBrowser
             _toolbar.Resize += (s, e) => LayoutToolbar();
 
             // Toolbar Actions
-            _backBtn.Click += (s, e) => { var t = ActiveTab; t?.GoBack(); };
-            _fwdBtn.Click += (s, e) => { var t = ActiveTab; t?.GoForward(); };
-            _reloadBtn.Click += (s, e) => { var t = ActiveTab; t?.ReloadOrStop(); };
-            _homeBtn.Click += (s, e) => { var t = ActiveTab; t?.Navigate(_storage.Settings.Homepage); };
-            _omnibox.NavigateSubmitted += url => { var t = ActiveTab; t?.Navigate(url); };
+            _backBtn.Click += (s, e) => ActiveTab?.GoBack();
+            _fwdBtn.Click += (s, e) => ActiveTab?.GoForward();
+            _reloadBtn.Click += (s, e) => ActiveTab?.ReloadOrStop();
+            _homeBtn.Click += (s, e) => ActiveTab?.Navigate(_storage.Settings.Homepage);
+            _omnibox.NavigateSubmitted += url => ActiveTab?.Navigate(url);
             _omnibox.BookmarkToggleRequested += () => ToggleBookmarkCurrent();
             _shieldBtn.Click += (s, e) => ShowShieldMenu();
             _extBtn.Click += (s, e) => ShowExtensionsMenu();
@@ -571,7 +571,7 @@ namespace FeatherBrowser
                 bmBtn.FlatAppearance.BorderSize = 0;
                 bmBtn.FlatAppearance.MouseOverBackColor = _theme.HoverFill;
                 string targetUrl = bm.Url;
-                bmBtn.Click += (s, e) => { var t = ActiveTab; t?.Navigate(targetUrl); };
+                bmBtn.Click += (s, e) => ActiveTab?.Navigate(targetUrl);
                 _bookmarksBar.Controls.Add(bmBtn);
                 x += bmBtn.PreferredSize.Width + 4;
 
@@ -744,7 +744,7 @@ namespace FeatherBrowser
             menu.Items.Add("Extensions && Userscripts", null, (s, e) => OpenExtensionsDialog());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Find in Page (Ctrl+F)", null, (s, e) => OpenFindBar());
-            menu.Items.Add("Developer Tools (F12)", null, (s, e) => { var t = ActiveTab; t?.OpenDevTools(); });
+            menu.Items.Add("Developer Tools (F12)", null, (s, e) => ActiveTab?.OpenDevTools());
             menu.Items.Add("Sleep Inactive Tabs", null, async (s, e) => await SleepInactiveTabsAsync());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Settings", null, (s, e) => OpenSettingsDialog());
@@ -848,7 +848,7 @@ namespace FeatherBrowser
         private void UpdateMemoryPill()
         {
             long total = ProcessTreeMemory.SampleWorkingSetBytes(Process.GetCurrentProcess().Id);
-            double mb = (double)total / (1024.0 * 1024.0);
+            double mb = total / (1024.0 * 1024.0);
             _ramPill.SetLabel($"{mb:F0} MB");
         }
 
@@ -857,17 +857,17 @@ namespace FeatherBrowser
             if (keyData == (Keys.Control | Keys.T)) { OpenNewTab("feather://newtab", true); return true; }
             if (keyData == (Keys.Control | Keys.W)) { CloseTab(_activeIndex); return true; }
             if (keyData == (Keys.Control | Keys.L)) { _omnibox.FocusAndSelectAll(); return true; }
-            if (keyData == (Keys.Control | Keys.R) || keyData == Keys.F5) { var t = ActiveTab; t?.ReloadOrStop(); return true; }
+            if (keyData == (Keys.Control | Keys.R) || keyData == Keys.F5) { ActiveTab?.ReloadOrStop(); return true; }
             if (keyData == (Keys.Control | Keys.F)) { OpenFindBar(); return true; }
             if (keyData == (Keys.Control | Keys.D)) { ToggleBookmarkCurrent(); return true; }
             if (keyData == (Keys.Control | Keys.H)) { using var dlg = new LibraryDialog("History", _storage, true, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); return true; }
             if (keyData == (Keys.Control | Keys.J)) { OpenDownloads(); return true; }
             if (keyData == (Keys.Control | Keys.Shift | Keys.B)) { using var dlg = new LibraryDialog("Bookmarks", _storage, false, _theme, u => OpenNewTab(u, true)); dlg.ShowDialog(this); return true; }
             if (keyData == (Keys.Control | Keys.Shift | Keys.N)) { _openIncognito?.Invoke(); return true; }
-            if (keyData == Keys.F12 || keyData == (Keys.Control | Keys.Shift | Keys.I)) { var t = ActiveTab; t?.OpenDevTools(); return true; }
-            if (keyData == (Keys.Control | Keys.Oemplus)) { var t = ActiveTab; t?.AdjustZoom(0.1); return true; }
-            if (keyData == (Keys.Control | Keys.OemMinus)) { var t = ActiveTab; t?.AdjustZoom(-0.1); return true; }
-            if (keyData == (Keys.Control | Keys.D0)) { var t = ActiveTab; t?.ResetZoom(); return true; }
+            if (keyData == Keys.F12 || keyData == (Keys.Control | Keys.Shift | Keys.I)) { ActiveTab?.OpenDevTools(); return true; }
+            if (keyData == (Keys.Control | Keys.Oemplus)) { ActiveTab?.AdjustZoom(0.1); return true; }
+            if (keyData == (Keys.Control | Keys.OemMinus)) { ActiveTab?.AdjustZoom(-0.1); return true; }
+            if (keyData == (Keys.Control | Keys.D0)) { ActiveTab?.ResetZoom(); return true; }
             if (keyData == (Keys.Control | Keys.Tab)) { if (_tabs.Count > 1) SelectTab((_activeIndex + 1) % _tabs.Count); return true; }
             if (keyData == (Keys.Control | Keys.Shift | Keys.Tab)) { if (_tabs.Count > 1) SelectTab((_activeIndex - 1 + _tabs.Count) % _tabs.Count); return true; }
 
