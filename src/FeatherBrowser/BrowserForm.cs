@@ -90,7 +90,7 @@ namespace FeatherBrowser
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             KeyPreview = true;
 
-            // 1. Chrome Tab Strip Custom Header
+            // Chrome Tab Strip Custom Header
             _tabStrip = new TabStrip { Dock = DockStyle.Top };
             _tabStrip.TabSelected += SelectTab;
             _tabStrip.TabCloseRequested += CloseTab;
@@ -101,7 +101,7 @@ namespace FeatherBrowser
             _tabStrip.MaximizeRestoreClicked += ToggleMaximizeRestore;
             _tabStrip.CloseClicked += () => Close();
 
-            // 2. Minimal Action Toolbar
+            // Minimal Action Toolbar
             _toolbar = new Panel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(8, 7, 8, 7) };
             _toolbar.Paint += (s, e) =>
             {
@@ -150,17 +150,17 @@ namespace FeatherBrowser
             _ramPill.Click += (s, e) => ShowMemoryMenu();
             _menuBtn.Click += (s, e) => ShowMainMenu();
 
-            // 3. Bookmarks Bar
+            // Bookmarks Bar
             _bookmarksBar = new Panel { Dock = DockStyle.Top, Height = 28, Padding = new Padding(10, 2, 10, 2) };
 
-            // 4. Hairline Progress Track
+            // Hairline Progress Track
             _progressBar = new Panel { Dock = DockStyle.Top, Height = 2, Visible = false };
             _progressFill = new Panel { Dock = DockStyle.Left, Width = 0 };
             _progressBar.Controls.Add(_progressFill);
 
             _contentHost = new Panel { Dock = DockStyle.Fill };
 
-            // 5. Floating Find Bar layered inside content host
+            // Floating Find Bar layered inside content host
             _findBar = new Panel
             {
                 Size = new Size(310, 38),
