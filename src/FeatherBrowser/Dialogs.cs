@@ -8,7 +8,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using System.Deployment.Internal;
 
 namespace FeatherBrowser
 {
