@@ -294,7 +294,7 @@ namespace FeatherBrowser
             }
 
             Directory.CreateDirectory(target);
-            using (var archive = System.IO.Compression.ZipFile.OpenRead(zipPath))
+            using (var archive = ZipFile.OpenRead(zipPath))
             {
                 foreach (var entry in archive.Entries)
                 {
